@@ -126,14 +126,14 @@ namespace ParticleExtractor
                 PeDummyParticle pe = obj as PeDummyParticle;
                 if (pe != null)
                 {
-                    // Action 23 is set to version 1 for edition values of 2 and above and to
-                    // version 0 below that, so the packed library matches the chosen edition.
+                    // Action 23 is set to version 1 for Cs and later editions and to version 0
+                    // for SoC, so the packed library matches the chosen edition.
                     foreach (ParticleAction act in pe.Actions)
                         if (act.GetId() == 23)
-                            act.UpgradeToVersion((int)ver >= 2 ? (UInt32)1 : (UInt32)0);
+                            act.UpgradeToVersion(ver >= GameVersion.Cs ? (UInt32)1 : (UInt32)0);
                     foreach (Epa act in pe.EditorActions)
                         if (act.GetId() == 23)
-                            act.UpgradeToVersion((int)ver >= 2 ? (UInt32)1 : (UInt32)0);
+                            act.UpgradeToVersion(ver >= GameVersion.Cs ? (UInt32)1 : (UInt32)0);
                 }
             }
 
