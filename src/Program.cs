@@ -269,8 +269,7 @@ namespace ParticleExtractor
                     // The reads take at most 1 MiB of the resource, so a larger resource would be
                     // truncated.
                     Int32 size = 1048576;
-                    byte[] data = reader.ReadBytes(size);
-                    return Assembly.Load(data);
+                    return Assembly.Load(reader.ReadBytes(size));
                 }
             }
             else if (args.Name.Contains("StalkerLib"))
@@ -279,8 +278,7 @@ namespace ParticleExtractor
                 using (BinaryReader reader = new BinaryReader(ms))
                 {
                     Int32 size = 1048576;
-                    byte[] data = reader.ReadBytes(size);
-                    return Assembly.Load(data);
+                    return Assembly.Load(reader.ReadBytes(size));
                 }
             }
             return null;
